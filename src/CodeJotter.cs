@@ -211,8 +211,8 @@ namespace CodeJotter
                 bool first = true;
                 foreach (Line l in lines)
                 {
-                    // Lines are joined with '\n'. Each line's own trailing '\r' is kept, so text
-                    // is returned as "a\r\nb\r".
+                    // Lines are joined with '\n' after each line's own trailing '\r', so "a\r" and
+                    // "b\r" give "a\r\nb\r". The last line's '\r' is dropped below.
                     if (!first)
                     {
                         sb.Append("\n");
@@ -228,6 +228,7 @@ namespace CodeJotter
                     }
                 }
 
+                sb.Length--;
                 return sb.ToString();
             }
             set
@@ -241,9 +242,10 @@ namespace CodeJotter
                     lines.AddLast(new Line(s.Replace("\r", "") + "\r"));
                 }
 
-                // Assigns the field directly, so topmostLine keeps its old index, and the cursor
-                // nodes stay stale until the next UpdatePointers.
-                topmostLineNode = lines.First;
+                // The view goes back to the first line, and the cursor nodes are rebuilt on the new
+                // lines, clamping the cursor into them.
+                TopmostLine = 0;
+                UpdatePointers();
 
                 UpdateScrollbars();
                 Invalidate();
@@ -481,6 +483,7 @@ namespace CodeJotter
                             { currentLine.Value.Characters.RemoveLast(); }
                             currentLine.Value.Characters.RemoveLast();
                             currentLine.Value.Characters.AddLast('\r');
+                            currentLine.Value.State = Line.SaveState.Dirty;
                             lines.AddAfter(currentLine, newLine);
                             CursorY++;
                             CursorX = 0;
@@ -626,6 +629,7 @@ namespace CodeJotter
             // range.
             SelectionCursorPos = CursorPos;
             UpdatePointers();
+            currentLine.Value.State = Line.SaveState.Dirty;
         }
         #endregion
 
@@ -673,12 +677,11 @@ namespace CodeJotter
                     case Keys.Snapshot:
                         break;
 
-                    // Ctrl+B and Ctrl+W are consumed here and fall through without returning, so
-                    // they reach the plain-key switch and then the base handler.
+                    // Ctrl+B and Ctrl+W are consumed here, so no control char is typed after them.
                     case Keys.B:
                         goto case Keys.W;
                     case Keys.W:
-                        break;
+                        return true;
 
 
                     case Keys.Insert:
@@ -873,17 +876,21 @@ namespace CodeJotter
                         if (currentLine != null && currentChar != null)
                         {
                             // In the middle of a line, the char under the cursor is removed. At
-                            // the '\r', the next line is joined by inserting its chars before this
-                            // '\r'. Its own '\r' is inserted too, so the line ends in two '\r'
-                            // nodes.
+                            // the '\r', the next line is joined by inserting its chars, its own
+                            // '\r' included, before this '\r', which is then removed.
                             if (currentChar.Next != null)
-                            { currentLine.Value.Characters.Remove(currentChar); }
+                            {
+                                currentLine.Value.Characters.Remove(currentChar);
+                                currentLine.Value.State = Line.SaveState.Dirty;
+                            }
                             else if (cursor.Y != lines.Count - 1)
                             {
                                 foreach (char c in currentLine.Next.Value.Characters)
                                 {
                                     currentLine.Value.Characters.AddBefore(currentChar, c);
                                 }
+                                currentLine.Value.Characters.Remove(currentChar);
+                                currentLine.Value.State = Line.SaveState.Dirty;
                                 lines.Remove(currentLine.Next);
                             }
 
@@ -1103,9 +1110,12 @@ namespace CodeJotter
                         SelectionCursorPos = new Point(0, SelectionCursorPos.Y);
                         UpdatePointers();
                         // A gutter click selects from column 0 of the clicked line to column 0 of
-                        // the next one. On the last line, UpdatePointers keeps Y the same, so the
-                        // selection ends at column 0 of that same line.
-                        CursorPos = new Point(0, CursorPos.Y + 1);
+                        // the next one. On the last line there is no next row, so the selection
+                        // ends at the end of the line.
+                        if (CursorPos.Y == lines.Count - 1)
+                        { CursorX = currentLine.Value.Characters.Count - 1; }
+                        else
+                        { CursorPos = new Point(0, CursorPos.Y + 1); }
                     }
                     UpdatePointers();
                 }
@@ -1574,10 +1584,10 @@ namespace CodeJotter
                     if (line.AnyHighlighted)
                     {
                         // Shifts the highlight by the horizontal scroll, keeping the left edge at
-                        // least one column in. This writes back into the line's fields.
-                        line.DrawHighlightStart = Math.Max(1, line.DrawHighlightStart - HScroller.Value);
-                        line.DrawHighlightEnd -= HScroller.Value;
-                        g.FillRectangle(Focused ? highlightBrush : inactiveHighlightBrush, (line.DrawHighlightStart) * fontWidth + leftmostGutter + 1, y, (line.DrawHighlightEnd - line.DrawHighlightStart) * fontWidth, FontHeight);
+                        // least one column in. The line's cached columns are left as they are.
+                        int drawHighlightStart = Math.Max(1, line.DrawHighlightStart - HScroller.Value);
+                        int drawHighlightEnd = line.DrawHighlightEnd - HScroller.Value;
+                        g.FillRectangle(Focused ? highlightBrush : inactiveHighlightBrush, (drawHighlightStart) * fontWidth + leftmostGutter + 1, y, (drawHighlightEnd - drawHighlightStart) * fontWidth, FontHeight);
                     }
 
                     // Cached cells before HScroller.Value are skipped. The first one drawn is
@@ -1659,12 +1669,15 @@ namespace CodeJotter
             get { return tabWidth; }
             set
             {
-                // Zero is accepted here even though the message asks for more than 0.
-                if (value < 0)
+                if (value <= 0)
                 {
                     throw new Exception("Tab width should be greater than 0.");
                 }
                 tabWidth = value;
+                // Tabs are expanded into each line's cached cells, so every line is rebuilt.
+                foreach (Line l in lines)
+                { l.NeedsHighlighting = true; }
+                InvalidateAll();
             }
         }
 
@@ -1676,7 +1689,10 @@ namespace CodeJotter
                 if (drawWhitespaceGlyphs == value)
                 { return; }
                 drawWhitespaceGlyphs = value;
-                Invalidate();
+                // The glyphs live in each line's cached cells, so every line is rebuilt.
+                foreach (Line l in lines)
+                { l.NeedsHighlighting = true; }
+                InvalidateAll();
             }
         }
 
