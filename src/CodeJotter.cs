@@ -2022,7 +2022,7 @@ namespace CodeJotter
         /// </summary>
         private LinkedList<Line> lines;
         /// <summary>
-        /// Must stay in step with topmostLine. Only TopmostLine's setter and Text's setter set it.
+        /// Must stay in step with topmostLine. Only TopmostLine's setter sets it.
         /// </summary>
         private LinkedListNode<Line> topmostLineNode;
         private int topmostLine = 0;
