@@ -650,9 +650,11 @@ namespace CodeJotter
         #region Key Pressing
         protected override void OnKeyPress(KeyPressEventArgs e)
         {
-            // Each typed char, including '\b' and '\r', goes through InsertTextAtCursor. Keys that
-            // ProcessCmdKey handles never reach this point.
-            InsertTextAtCursor(e.KeyChar.ToString());
+            // Each typed char, including '\b', '\t' and the line breaks, goes through
+            // InsertTextAtCursor. Other control chars, such as Escape or an unhandled Ctrl+letter,
+            // are not text and are dropped. Keys that ProcessCmdKey handles never reach this point.
+            if (!char.IsControl(e.KeyChar) || "\b\t\r\n".IndexOf(e.KeyChar) >= 0)
+            { InsertTextAtCursor(e.KeyChar.ToString()); }
             base.OnKeyPress(e);
         }
 
@@ -1224,11 +1226,12 @@ namespace CodeJotter
             else
             { CursorBlinkRequired = false; }
             Rectangle inv = this.ClientRectangle;
-            // The partial repaint is valid only if the scroll position, the cursor row, the lines
-            // on either side and the horizontal offset are all the same as at the last call. Any
-            // insert or delete around the cursor changes the neighbour nodes and forces a full
-            // repaint.
-            if (currentLine != null && lastTopLine == topmostLine && lastCursorY == cursor.Y && lineAbove == currentLine.Previous && lineBelow == currentLine.Next && HScroller.Value == lastHScroll)
+            // The partial repaint is valid only if the scroll position, the cursor row, the
+            // selection anchor's row, the lines on either side and the horizontal offset are all the
+            // same as at the last call. Any insert or delete around the cursor changes the neighbour
+            // nodes, and a selection collapsing onto the cursor row moves the anchor, so both force
+            // a full repaint.
+            if (currentLine != null && lastTopLine == topmostLine && lastCursorY == cursor.Y && lastSelectionY == selectionCursorPos.Y && lineAbove == currentLine.Previous && lineBelow == currentLine.Next && HScroller.Value == lastHScroll)
             {
                 int top = Math.Min(cursor.Y, lastCursorY);
                 int bottom = Math.Max(cursor.Y, lastCursorY);
@@ -1240,6 +1243,7 @@ namespace CodeJotter
             // and partial cases.
             lastTopLine = topmostLine;
             lastCursorY = cursor.Y;
+            lastSelectionY = selectionCursorPos.Y;
             lastHScroll = HScroller.Value;
             if (currentLine != null)
             {
@@ -1322,7 +1326,7 @@ namespace CodeJotter
             float rightmostLine = leftmostGutter - fontWidth;
 
             // Background of the breakpoint strip.
-            g.FillRectangle(new SolidBrush(Color.FromKnownColor(KnownColor.Control)), 0, 0, 16, this.ClientSize.Height);
+            g.FillRectangle(SystemBrushes.Control, 0, 0, 16, this.ClientSize.Height);
 
             LinkedListNode<Line> l = topmostLineNode;
             float y = 0;
@@ -1569,8 +1573,10 @@ namespace CodeJotter
                     // Line saved state
                     g.FillRectangle(markColours[(int)line.State], rightmostLine, y, fontWidth, fontHeight);
 
-                    // Line highlight
-                    SolidBrush currentLineHighlight = new SolidBrush(this.BackColor);
+                    // Line highlight. The background brush is made for this row and disposed once
+                    // the row is filled.
+                    SolidBrush backColourBrush = new SolidBrush(this.BackColor);
+                    SolidBrush currentLineHighlight = backColourBrush;
                     if (line.IsBreakpoint)
                     {
                         currentLineHighlight = breakpointHighlight;
@@ -1580,6 +1586,7 @@ namespace CodeJotter
                         currentLineHighlight = this.currentLineHighlight;
 
                     g.FillRectangle(currentLineHighlight, leftmostLine, y, ClientRectangle.Width, fontHeight);
+                    backColourBrush.Dispose();
 
                     if (line.AnyHighlighted)
                     {
@@ -1754,6 +1761,7 @@ namespace CodeJotter
             // Char width is measured on 'M'. Columns, clicks and the caret all assume a
             // fixed-width font.
             fontWidth = g.MeasureString("M", this.Font, 100, StringFormat.GenericTypographic).Width;
+            g.Dispose();
             // Row height is never less than 13 pixels.
             fontHeight = Math.Max(13, this.Font.Height);
             base.OnFontChanged(e);
@@ -1980,9 +1988,10 @@ namespace CodeJotter
         /// </summary>
         private bool CursorOn = true;
 
-        // Use these next 3 to reduce flicker by only rendering what's been highlighted
+        // Use these next 4 to reduce flicker by only rendering what's been highlighted
         private int lastTopLine = -1;
         private int lastCursorY = -1;
+        private int lastSelectionY = -1;
         private int lastHScroll = -1;
 
         private Point selectionCursorPos = new Point();

@@ -66,12 +66,32 @@ namespace CodeJotter.Tests
         }
 
         [Fact]
-        public void CtrlBAndCtrlWLeaveTheTextAsItIs()
+        public void CtrlBCtrlWEscapeAndUnhandledCtrlKeysLeaveTheTextAsItIs()
         {
             Jotter j = new Jotter("ab");
             j.Press(Keys.Control | Keys.B, '\x02');
             j.Press(Keys.Control | Keys.W, '\x17');
+            j.Press(Keys.Escape, '\x1b');
+            j.Press(Keys.Control | Keys.Q, '\x11');
             Assert.Equal("ab", j.Text);
+        }
+
+        [Fact]
+        public void CollapsingASelectionOntoTheCursorRowRepaintsTheRowsItCovered()
+        {
+            using (Form form = new Form())
+            {
+                Jotter j = new Jotter("abc\r\ndef");
+                j.HighlightBackgroundColour = Color.Magenta;
+                form.Controls.Add(j);
+                form.Show();
+                j.Focus();
+                Application.DoEvents();
+                j.Press(Keys.Shift | Keys.Down);
+                Assert.True(Jotter.Shows(j.OnScreen(), Jotter.CellArea(3, 0), Color.Magenta));
+                j.Press(Keys.Right);
+                Assert.False(Jotter.Shows(j.OnScreen(), Jotter.CellArea(3, 0), Color.Magenta));
+            }
         }
 
         [Fact]

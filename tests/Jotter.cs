@@ -80,6 +80,18 @@ namespace CodeJotter.Tests
         }
 
         /// <summary>
+        /// What the screen shows of the control once its pending repaints are done.
+        /// </summary>
+        public Bitmap OnScreen()
+        {
+            Update();
+            Bitmap b = new Bitmap(Width, Height);
+            using (Graphics g = Graphics.FromImage(b))
+            { g.CopyFromScreen(PointToScreen(Point.Empty), Point.Empty, Size); }
+            return b;
+        }
+
+        /// <summary>
         /// The save-mark strip on a row.
         /// </summary>
         public Color MarkOn(int row)
