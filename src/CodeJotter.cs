@@ -1327,6 +1327,8 @@ namespace CodeJotter
 
             // Background of the breakpoint strip.
             g.FillRectangle(SystemBrushes.Control, 0, 0, 16, this.ClientSize.Height);
+            // Background of the rows, made once for this paint and disposed at its end.
+            SolidBrush backColourBrush = new SolidBrush(this.BackColor);
 
             LinkedListNode<Line> l = topmostLineNode;
             float y = 0;
@@ -1573,9 +1575,7 @@ namespace CodeJotter
                     // Line saved state
                     g.FillRectangle(markColours[(int)line.State], rightmostLine, y, fontWidth, fontHeight);
 
-                    // Line highlight. The background brush is made for this row and disposed once
-                    // the row is filled.
-                    SolidBrush backColourBrush = new SolidBrush(this.BackColor);
+                    // Line highlight
                     SolidBrush currentLineHighlight = backColourBrush;
                     if (line.IsBreakpoint)
                     {
@@ -1586,7 +1586,6 @@ namespace CodeJotter
                         currentLineHighlight = this.currentLineHighlight;
 
                     g.FillRectangle(currentLineHighlight, leftmostLine, y, ClientRectangle.Width, fontHeight);
-                    backColourBrush.Dispose();
 
                     if (line.AnyHighlighted)
                     {
@@ -1618,6 +1617,7 @@ namespace CodeJotter
 
             g.DrawLine(Pens.DarkGray, leftmostLine, 0, leftmostLine, ClientSize.Height);
             g.DrawLine(Pens.LightGray, rightmostLine, 0, rightmostLine, ClientSize.Height);
+            backColourBrush.Dispose();
         }
 
         #endregion
