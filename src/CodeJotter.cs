@@ -1416,19 +1416,15 @@ namespace CodeJotter
                     #region char lists
                     Brush defaultColour = Brushes.Black; // so that after strings, don't need to redefine next char
                     Brush colour = defaultColour;
-                    bool inword = false;
+                    bool incomment = false;
                     bool inquotes = false;
                     bool inescape = false;
                     char quotetype = ' ';
                     #endregion
                     #region Breakpoints
-                    bool isBreakpoint = false;
                     Brush textColour = defaultColour;
                     if (line.IsBreakpoint)
-                    {
-                        isBreakpoint = true;
-                        textColour = breakpointHighlightText;
-                    }
+                    { textColour = breakpointHighlightText; }
                     #endregion
 
                     int c = 0;
@@ -1482,7 +1478,7 @@ namespace CodeJotter
                                     for (int i = 0; i < tabDistance; i++)
                                     {
                                         lineChar.Add(!drawWhitespaceGlyphs ? " " : "·");
-                                        characterColour.Add(isBreakpoint ? textColour : Brushes.Green);
+                                        characterColour.Add(line.IsBreakpoint ? textColour : Brushes.Green);
                                         charCount++;
                                     }
 
@@ -1496,7 +1492,7 @@ namespace CodeJotter
                                 default:
                                     // After ';' the rest of the line is treated as a comment and
                                     // keeps the green colour.
-                                    if (!inword)
+                                    if (!incomment)
                                     {
                                         if (inquotes)
                                         {
@@ -1518,7 +1514,7 @@ namespace CodeJotter
                                             switch (ch)
                                             {
                                                 case ';':
-                                                    inword = true;
+                                                    incomment = true;
                                                     colour = Brushes.Green;
                                                     break;
                                                 case '\'':
@@ -1558,7 +1554,7 @@ namespace CodeJotter
                                     // Selected chars use the selection text colour, and breakpoint
                                     // lines use their own text colour. Both override syntax
                                     // colours.
-                                    characterColour.Add(line.AmHighlighted ? (Focused ? highlightTextBrush : inactiveHighlightTextBrush) : (isBreakpoint ? textColour : colour));
+                                    characterColour.Add(line.AmHighlighted ? (Focused ? highlightTextBrush : inactiveHighlightTextBrush) : (line.IsBreakpoint ? textColour : colour));
                                     charCount++;
                                     break;
                             }
@@ -1576,16 +1572,16 @@ namespace CodeJotter
                     g.FillRectangle(markColours[(int)line.State], rightmostLine, y, fontWidth, fontHeight);
 
                     // Line highlight
-                    SolidBrush currentLineHighlight = backColourBrush;
+                    SolidBrush rowHighlight = backColourBrush;
                     if (line.IsBreakpoint)
                     {
-                        currentLineHighlight = breakpointHighlight;
+                        rowHighlight = breakpointHighlight;
                         g.DrawImage(BreakpointIcon, 1, (int)(y + (fontHeight / 2) - 7));
                     }
                     else if (position == cursor.Y)
-                        currentLineHighlight = this.currentLineHighlight;
+                        rowHighlight = currentLineHighlight;
 
-                    g.FillRectangle(currentLineHighlight, leftmostLine, y, ClientRectangle.Width, fontHeight);
+                    g.FillRectangle(rowHighlight, leftmostLine, y, ClientRectangle.Width, fontHeight);
 
                     if (line.AnyHighlighted)
                     {
