@@ -1050,7 +1050,7 @@ namespace CodeJotter
         private Point GetCursorPosFromPoint(Point p)
         {
             int x = (int)((p.X - leftmostGutter - fontWidth/2 - 1) / fontWidth) + HScroller.Value;
-            int y = (int)((p.Y) / fontHeight);
+            int y = (int)(p.Y / fontHeight);
 
             LinkedListNode<Line> l = topmostLineNode;
             // Rows past the end of the text snap to the last line's node, but the Y that is
@@ -1589,7 +1589,7 @@ namespace CodeJotter
                         // least one column in. The line's cached columns are left as they are.
                         int drawHighlightStart = Math.Max(1, line.DrawHighlightStart - HScroller.Value);
                         int drawHighlightEnd = line.DrawHighlightEnd - HScroller.Value;
-                        g.FillRectangle(Focused ? highlightBrush : inactiveHighlightBrush, (drawHighlightStart) * fontWidth + leftmostGutter + 1, y, (drawHighlightEnd - drawHighlightStart) * fontWidth, FontHeight);
+                        g.FillRectangle(Focused ? highlightBrush : inactiveHighlightBrush, drawHighlightStart * fontWidth + leftmostGutter + 1, y, (drawHighlightEnd - drawHighlightStart) * fontWidth, FontHeight);
                     }
 
                     // Cached cells before HScroller.Value are skipped. The first one drawn is
@@ -1705,7 +1705,7 @@ namespace CodeJotter
         /// </summary>
         public Color LineNumbersColour
         {
-            get { return ((SolidBrush)lineNumberBrush).Color; }
+            get { return lineNumberBrush.Color; }
             set { lineNumberBrush = new SolidBrush(value); }
         }
 
@@ -1714,7 +1714,7 @@ namespace CodeJotter
         /// </summary>
         public Color HighlightBackgroundColour
         {
-            get { return ((SolidBrush)highlightBrush).Color; }
+            get { return highlightBrush.Color; }
             set { highlightBrush = new SolidBrush(value); }
         }
 
@@ -1723,7 +1723,7 @@ namespace CodeJotter
         /// </summary>
         public Color HighlightTextColour
         {
-            get { return ((SolidBrush)highlightTextBrush).Color; }
+            get { return highlightTextBrush.Color; }
             set { highlightTextBrush = new SolidBrush(value); }
         }
 
@@ -1732,7 +1732,7 @@ namespace CodeJotter
         /// </summary>
         public Color InactiveHighlightBackgroundColour
         {
-            get { return ((SolidBrush)inactiveHighlightBrush).Color; }
+            get { return inactiveHighlightBrush.Color; }
             set { inactiveHighlightBrush = new SolidBrush(value); }
         }
 
@@ -1741,7 +1741,7 @@ namespace CodeJotter
         /// </summary>
         public Color InactiveHighlightTextColour
         {
-            get { return ((SolidBrush)inactiveHighlightTextBrush).Color; }
+            get { return inactiveHighlightTextBrush.Color; }
             set { inactiveHighlightTextBrush = new SolidBrush(value); }
         }
 
@@ -1993,11 +1993,11 @@ namespace CodeJotter
         private Point selectionCursorPos = new Point();
 
         private int tabWidth = 8;
-        private Brush lineNumberBrush = new SolidBrush(System.Drawing.Color.FromArgb(43, 145, 175));
-        private Brush highlightBrush = new SolidBrush(System.Drawing.Color.FromKnownColor(KnownColor.Highlight));
-        private Brush highlightTextBrush = new SolidBrush(System.Drawing.Color.FromKnownColor(KnownColor.HighlightText));
-        private Brush inactiveHighlightBrush = new SolidBrush(System.Drawing.Color.FromKnownColor(KnownColor.InactiveCaption));
-        private Brush inactiveHighlightTextBrush = new SolidBrush(System.Drawing.Color.FromKnownColor(KnownColor.InactiveCaptionText));
+        private SolidBrush lineNumberBrush = new SolidBrush(System.Drawing.Color.FromArgb(43, 145, 175));
+        private SolidBrush highlightBrush = new SolidBrush(System.Drawing.Color.FromKnownColor(KnownColor.Highlight));
+        private SolidBrush highlightTextBrush = new SolidBrush(System.Drawing.Color.FromKnownColor(KnownColor.HighlightText));
+        private SolidBrush inactiveHighlightBrush = new SolidBrush(System.Drawing.Color.FromKnownColor(KnownColor.InactiveCaption));
+        private SolidBrush inactiveHighlightTextBrush = new SolidBrush(System.Drawing.Color.FromKnownColor(KnownColor.InactiveCaptionText));
         /// <summary>
         /// Indexed by SaveState: Unedited, Dirty and Saved.
         /// </summary>
